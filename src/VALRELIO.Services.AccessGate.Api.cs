@@ -874,7 +874,7 @@ namespace VALRELIO.Services.AccessGate.Api
                     _logger = VALRELIOLogManager.GetLogger(typeof(PlatLicense));
                 }
 
-                writeExceptionLog(ex, "VALRELIO.Services.AccessGate.License.PlatLicense， Exception when load LicenseLibrary");
+                _logger.Error(message, ex);
             }
             catch
             {
