@@ -42,8 +42,13 @@ case "$1" in
         mono "$packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" \
             tests/bin/Release/net48/VALRELIO.Services.AccessGate.Api.Tests.dll -noshadow
         ;;
+    example)
+        setup
+        built=$(dotnet build example -c Release -nologo -v q) || { echo "$built"; exit 1; }
+        mono example/bin/Release/net48/VALRELIO.Services.AccessGate.Example.exe "${@:2}"
+        ;;
     *)
-        echo "usage: ./run.sh test" >&2
+        echo "usage: ./run.sh test | ./run.sh example HOST LOCAL-ADDRESS" >&2
         exit 2
         ;;
 esac

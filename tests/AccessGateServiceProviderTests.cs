@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using System.Web;
+using VALRELIO.Services.AccessGate.Example;
 using Xunit;
 
 namespace VALRELIO.Services.AccessGate.Api.Tests
@@ -107,14 +108,14 @@ namespace VALRELIO.Services.AccessGate.Api.Tests
 
         private int netTypeOf(string host, string localAddress)
         {
-            HttpContext.Current = new HttpContext(new TestWorkerRequest(host, localAddress));
+            HttpContext.Current = new HttpContext(new WebServerRequest(host, localAddress));
             return _provider.GetCurrentHttpRequestNetType("VALRELIO.Portal");
         }
 
         [Fact]
         public void CurrentNetTypeIsThatOfTheRequestHost()
         {
-            HttpContext.Current = new HttpContext(new TestWorkerRequest("portal.example.com", "192.0.2.1"));
+            HttpContext.Current = new HttpContext(new WebServerRequest("portal.example.com", "192.0.2.1"));
             Assert.Equal(1, _provider.CurrentNetType);
         }
 

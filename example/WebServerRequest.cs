@@ -2,17 +2,17 @@ using System;
 using System.IO;
 using System.Web.Hosting;
 
-namespace VALRELIO.Services.AccessGate.Api.Tests
+namespace VALRELIO.Services.AccessGate.Example
 {
     /// <summary>
-    /// The web server's part: a request with the given Host header and local address.
+    /// The web server's part, for HttpContext.Current: a request with the given Host header and local address.
     /// </summary>
-    public class TestWorkerRequest : SimpleWorkerRequest
+    public class WebServerRequest : SimpleWorkerRequest
     {
         private readonly string _host;
         private readonly string _localAddress;
 
-        public TestWorkerRequest(string host, string localAddress)
+        public WebServerRequest(string host, string localAddress)
             : base("/", AppDomain.CurrentDomain.BaseDirectory, "default.aspx", "", TextWriter.Null)
         {
             _host = host;
