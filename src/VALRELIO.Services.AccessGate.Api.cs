@@ -5,6 +5,7 @@ using System.Net.NetworkInformation;
 using System.Data.Common;
 using System.Data.Sql;
 using System.Collections;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography.X509Certificates;
@@ -73,7 +74,7 @@ namespace VALRELIO.Services.AccessGate.Api
         /// Keyed by "service_&lt;code&gt;_@_&lt;host or ip&gt;". This belongs to the singleton, not
         /// to a request, so entries are shared by all requests and kept until the process restarts.
         /// </summary>
-        private Dictionary<string,int> _allNetTypesOfCurrentHttpContext = new Dictionary<string,int>();
+        private ConcurrentDictionary<string,int> _allNetTypesOfCurrentHttpContext = new ConcurrentDictionary<string,int>();
 
         private AccessGateServiceProvider() { }
 
@@ -414,12 +415,12 @@ OR UPPER(rn.F_INSTANCE_ADDRESS) like CONCAT(:F_INSTANCE_ADDRESS,'/%')
                 // IP hits the cache.
                 if (!_allNetTypesOfCurrentHttpContext.ContainsKey(keyOnHostName))
                 {
-                    _allNetTypesOfCurrentHttpContext.Add(keyOnHostName, resultVal);
+                    _allNetTypesOfCurrentHttpContext.TryAdd(keyOnHostName, resultVal);
                 }
 
                 if (!_allNetTypesOfCurrentHttpContext.ContainsKey(keyOnIp))
                 {
-                    _allNetTypesOfCurrentHttpContext.Add(keyOnIp, resultVal);
+                    _allNetTypesOfCurrentHttpContext.TryAdd(keyOnIp, resultVal);
                 }
 
                 return resultVal;
@@ -559,9 +560,9 @@ INNER JOIN T_TPM_RELSERVICE_NETTYPE rn ON (rn.F_REL_ID=cs.F_REL_ID" + (netType.H
                 delegate(IParameterSet parameters)
                 {
                     parameters.AddWithValue(":F_SERVICE_CODE", serviceCode.ToUpper());
-                    // CurrentComputerID is null when LocalMachineId is not configured, and calling
-                    // ToUpper on it then throws.
-                    parameters.AddWithValue(":F_COMPUTER_ID", this.CurrentComputerID.ToUpper());
+                    // CurrentComputerID is null when LocalMachineId is not configured; no computer
+                    // then matches, and the service reads as absent.
+                    parameters.AddWithValue(":F_COMPUTER_ID", (this.CurrentComputerID ?? string.Empty).ToUpper());
                 });
             // Only the first row is used when the service has several LAN routes on this computer.
             if (list != null && list.Count > 0)

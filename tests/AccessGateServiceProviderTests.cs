@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Linq;
+using System.Threading;
 using System.Web;
 using VALRELIO.Services.AccessGate.Example;
 using Xunit;
@@ -125,6 +126,47 @@ namespace VALRELIO.Services.AccessGate.Api.Tests
             Assert.Equal(2, netTypeOf("unknown-1.lan", "127.0.0.1"));
             Assert.Equal(2, netTypeOf("unknown-2.lan", "::1"));
             Assert.Equal(0, netTypeOf("unknown-3.lan", "fe80::1234"));
+        }
+
+        /// <summary>
+        /// An empty service code matches no route without a query, so the threads meet at the cache.
+        /// </summary>
+        [Fact]
+        public void ConcurrentRequestsShareTheCache()
+        {
+            var failures = new List<Exception>();
+            var threads = new List<Thread>();
+            var start = new Barrier(4);
+            for (int t = 0; t < 4; t++)
+            {
+                HttpContext[] requests = Enumerable.Range(0, 2000)
+                    .Select(i => new HttpContext(new WebServerRequest("concurrent-" + i, "192.0.2." + i)))
+                    .ToArray();
+                var thread = new Thread(() =>
+                {
+                    foreach (HttpContext request in requests)
+                    {
+                        start.SignalAndWait();
+                        HttpContext.Current = request;
+                        try
+                        {
+                            Assert.Equal(0, _provider.GetCurrentHttpRequestNetType(""));
+                        }
+                        catch (Exception ex)
+                        {
+                            lock (failures)
+                            {
+                                failures.Add(ex);
+                            }
+                        }
+                    }
+                });
+                thread.IsBackground = true;
+                threads.Add(thread);
+                thread.Start();
+            }
+            Assert.All(threads, thread => Assert.True(thread.Join(TimeSpan.FromSeconds(60))));
+            Assert.Empty(failures);
         }
 
         [Fact]
