@@ -621,8 +621,8 @@ WHERE UPPER(ss.F_SERVICE_CODE)=:F_SERVICE_CODE
         static void OnIMServiceComputerRecordMapper(IDataReader r, IMServiceComputer t)
         {
             t.ComputerId = r["F_COMPUTER_ID"].ToString();
-            t.IsCluster = ((r["F_IS_CLUSTER"].ToString() == "1") ? true : false);
-            t.IsOpen = ((r["F_IS_OPEN"].ToString() == "1") ? true : false);
+            t.IsCluster = r["F_IS_CLUSTER"].ToString() == "1";
+            t.IsOpen = r["F_IS_OPEN"].ToString() == "1";
             t.ServerName = r["F_SERVER_NAME"].ToString();
             t.ServerAlias = r["F_SERVER_ALIAS"].ToString();
             // The stored integer is cast without a range check, so an undefined number becomes an
