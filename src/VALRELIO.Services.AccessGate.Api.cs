@@ -437,8 +437,7 @@ OR UPPER(rn.F_INSTANCE_ADDRESS) like CONCAT(:F_INSTANCE_ADDRESS,'/%')
             {
                 // Net type is resolved against the Portal service code.
                 var serviceCode = this.GetWellKnownServiceCode(WellKnownService.Portal);
-                var netType = this.GetCurrentHttpRequestNetType(serviceCode);
-                return netType;
+                return this.GetCurrentHttpRequestNetType(serviceCode);
             }
         }
 
@@ -481,8 +480,7 @@ OR UPPER(rn.F_INSTANCE_ADDRESS) like CONCAT(:F_INSTANCE_ADDRESS,'/%')
 
         public string GetWellKnownServiceCode(WellKnownService wellKnownService)
         {
-            string serviceCode = (string)wellKnownServiceMap[wellKnownService];
-            return serviceCode;
+            return (string)wellKnownServiceMap[wellKnownService];
         }
 
         public List<IpPort> GetLanServiceAddrByServiceCode(string serviceCode)
