@@ -705,7 +705,7 @@ namespace VALRELIO.Services.AccessGate.Api
         {
             get
             {
-                Initialized();
+                Initialize();
                 return _uri;
             }
         }
@@ -714,7 +714,7 @@ namespace VALRELIO.Services.AccessGate.Api
         /// Double-checked lock on this instance. It parses IpAddress as an absolute URI, and leaves
         /// _uri unchanged when parsing fails.
         /// </summary>
-        private void Initialized()
+        private void Initialize()
         {
             if (!_initialized)
             {
@@ -746,7 +746,7 @@ namespace VALRELIO.Services.AccessGate.Api
 
         public override string ToString()
         {
-            Initialized();
+            Initialize();
 
             if (_isAbsoluteUri)
                 return _ipAddress;
